@@ -535,6 +535,9 @@ namespace Backend
             // merged into one list.
             List<ThroneData> wangsData = await Game.DatabaseMysql.QueryObjectsAsync<ThroneData>(sql);
 
+            // A reload replaces the thrones loaded before, so that each seat is held once.
+            _wangsData.Clear();
+
             for (int i = 0; i < wangsData.Count; i++)
             {
                 var wang = wangsData[i];
