@@ -19,9 +19,9 @@ public class CommandTests(World world)
     public void ProfileIsLoggedAfterAMinute()
     {
         using var c = new Client(world.MainPort);
+        c.Call("CheckSameName", 1, "x");
         var mark = world.Main.Mark;
-        world.Main.Type("PrintProfile");
-        Thread.Sleep(500);
+        world.Main.Run("PrintProfile");
         c.Call("CheckSameName", 1, "x");
         world.Main.WaitFor("性能数据分析", mark, 90);
         world.Main.WaitFor("context:", mark);

@@ -72,6 +72,7 @@ public class CrossServerTests(World world)
     {
         using var c = Connect();
         using var other = Connect();
+        Assert.Empty((JArray)other.Call("GetAllMessage", 3));
         var msg = new { sender = new { id = new { sid = 90, pid = 1 } }, content = "hi" };
         c.Call("AddCacheMessage", msg, 3);
         Assert.Equal("hi", (string)other.Notice("OnSeverChat")[0]["content"]);
