@@ -837,11 +837,11 @@ namespace Backend
         }
 
         /// <summary>
-        /// async void: exceptions raised after the first await are only logged, and the caller is
-        /// never told that the insert failed. The duplicate check throws before any await, so it
-        /// reaches the caller.
+        /// Exceptions raised after the first await are only logged, and the caller is never told
+        /// that the insert failed. The duplicate check throws into the returned task, so it reaches
+        /// the caller.
         /// </summary>
-        private async void CreatePlayer(long playerKey, PlayerInfoData info, Dictionary<string, string> extra)
+        private async Task CreatePlayer(long playerKey, PlayerInfoData info, Dictionary<string, string> extra)
         {
             if (_playerData.ContainsKey(playerKey))
                 throw new ServiceException(-2, "player already exist!");
@@ -1434,9 +1434,9 @@ namespace Backend
         }
 
         //创建新的玩家
-        public void CreatePlayer(Session session, long playerKey, PlayerInfoData info, Dictionary<string, string> extra)
+        public Task CreatePlayer(Session session, long playerKey, PlayerInfoData info, Dictionary<string, string> extra)
         {
-            CreatePlayer(playerKey, info, extra);
+            return CreatePlayer(playerKey, info, extra);
         }
 
         //加载玩家数据

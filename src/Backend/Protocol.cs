@@ -96,7 +96,7 @@ namespace Backend
     {
         void Register(Session session, string name, string secret);
         void PlayerLogin(Session session, long playerKey);
-        void CreatePlayer(Session session, long playerKey, PlayerInfoData info, Dictionary<string, string> extra);
+        Task CreatePlayer(Session session, long playerKey, PlayerInfoData info, Dictionary<string, string> extra);
         Task<PlayerData> LoadPlayer(Session session, long playerKey);
         void ResetPlayer(Session session, long playerKey);
         void LoadActivePlayers(Session session, int sid);

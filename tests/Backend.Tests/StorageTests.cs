@@ -30,6 +30,8 @@ public class StorageTests(World world)
         Create(c, 2, 1, "Creator", 7);
         Db.Until("Creator 7", "SELECT CONCAT(name,' ',money) FROM t_player WHERE sid=2 AND pid=1");
         Db.Until("u", "SELECT units FROM t_player_storage WHERE sid=2 AND pid=1");
+        var again = c.Answer("CreatePlayer", K(2, 1), new { name = "Again" }, Extra());
+        Assert.Equal("-2 player already exist!", $"{again["code"]} {again["error"]}");
     }
 
     [Fact]
