@@ -851,10 +851,10 @@ namespace Backend
                 var pk = new PlayerKey(playerKey);
 
                 if (!_allNames.ContainsKey(pk.sid))
-                    _allNames.Add(pk.sid, new HashSet<string>());
+                    _allNames.Add(pk.sid, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
 
-                // The name is added to _allNames as given. CheckSameName lower-cases its input
-                // before the lookup, so names stored with capitals will not match it.
+                // The name is added to _allNames as given; the set ignores case, so CheckSameName
+                // finds it whatever the case it is asked in.
                 _allNames[pk.sid].Add(info.name);
 
                 // The cache is updated before the database writes, so a failed insert leaves a
@@ -1157,7 +1157,7 @@ namespace Backend
             foreach (var n in stringFromDBs)
             {
                 if (!_allNames.ContainsKey(n.sid))
-                    _allNames.Add(n.sid, new HashSet<string>());
+                    _allNames.Add(n.sid, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
 
                 _allNames[n.sid].Add(n.name);
             }
@@ -1696,8 +1696,8 @@ namespace Backend
         //检查角色名字是否存在
         public bool CheckSameName(Session session, int sid, string name)
         {
-            // Returns true when the name is free. The input is lower-cased, but stored names are
-            // not, so the comparison is case-sensitive against stored names.
+            // Returns true when the name is free. The sets of names ignore case, so a stored name
+            // matches the lower-cased input whatever its case.
             name = name.ToLower();
 
             HashSet<string> names;

@@ -92,6 +92,17 @@ public class StorageTests(World world)
     }
 
     [Fact]
+    public void ANameIsTakenWhateverItsCase()
+    {
+        using var c = Connect();
+        Create(c, 6, 1, "Alice");
+        Assert.False((bool)c.Call("CheckSameName", 6, "Alice"));
+        Assert.False((bool)c.Call("CheckSameName", 6, "alice"));
+        Assert.False((bool)c.Call("CheckSameName", 90, "holder"));
+        Assert.True((bool)c.Call("CheckSameName", 6, "Bob"));
+    }
+
+    [Fact]
     public void MailsAreSentReadClearedAndDeleted()
     {
         using var c = Connect();
