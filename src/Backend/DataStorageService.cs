@@ -1602,12 +1602,15 @@ namespace Backend
             if (pmoney > 0)
             {
                 money = (int)Math.Min(bplayer.info.money, pmoney);
-                bplayer.info.money -= money;
+                // QueryPlayer's answer shares the cached info, so the money is lowered on a copy
+                // that UpdatePlayerData can tell from the cache.
+                var info = JSON.Parse<PlayerInfoData>(JSON.Serialize(bplayer.info));
+                info.money -= money;
 
-                if (bplayer.info.money < 0)
-                    bplayer.info.money = 0;
+                if (info.money < 0)
+                    info.money = 0;
 
-                UpdatePlayerData(b, bplayer.info, bplayer.extra);                
+                UpdatePlayerData(b, info, bplayer.extra);                
             }
 
             IDataStorageNotifyProxy.OnPlunder(session.Connection, aplayer, money, b);

@@ -145,6 +145,19 @@ public class StorageTests(World world)
     }
 
     [Fact]
+    public void PlunderMovesTheMoneyAndKeepsIt()
+    {
+        using var c = Connect();
+        Create(c, 10, 1, "Robber", 1);
+        Create(c, 10, 2, "Victim", 100);
+        c.Call("Plunder", K(10, 1), 30, K(10, 2));
+        var notice = c.Notice("OnPlunder");
+        Assert.Equal("Robber 30", $"{notice[0]["info"]["name"]} {notice[1]}");
+        world.Main.Run("save");
+        Db.Until("70", "SELECT money FROM t_player WHERE sid=10 AND pid=2");
+    }
+
+    [Fact]
     public void LogoutKeepsTheHistory()
     {
         using var c = Connect();
