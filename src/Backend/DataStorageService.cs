@@ -635,19 +635,23 @@ namespace Backend
             for (int i = 0; i < elfData.Count; i++)
             {
                 var elf = elfData[i];
+                // ToCossServerElfInfo returns null for unknown players; they are left out, since
+                // SaveElfContest and the readers of these lists take every entry as a player.
+                var elfInfo = await ToCossServerElfInfo(elf);
+
+                if (elfInfo == null)
+                    continue;
 
                 if (_elfContest.ContainsKey(elf.cid))
                 {
                     var elfContest = _elfContest[elf.cid];
-                    // ToCossServerElfInfo returns null for unknown players, and that null is still
-                    // added to the list. SaveElfContest iterates over these lists.
-                    elfContest.Add(await ToCossServerElfInfo(elf));
+                    elfContest.Add(elfInfo);
                 }
                 else
                 {
                     var info = new List<CrossServerElfInfo>();
 
-                    info.Add(await ToCossServerElfInfo(elf));
+                    info.Add(elfInfo);
 
                     _elfContest.Add(elf.cid, info);
                 }
@@ -1209,12 +1213,13 @@ namespace Backend
             Context.TimeoutCheck(2000);
 
             // The cross-server mode has no flush loop and no player preload. It starts the daily
-            // reward timer, the server list refresh, and the throne load, which polls until the
-            // server list arrives.
+            // reward timer, the server list refresh, and the throne and elf contest loads, which
+            // poll until the server list arrives.
             UpdateCrossServer();
             ServiceManager.UpdateCustumInfo(sinfo);
             UpdateServers(UserConStr);
             LoadWangsData();
+            LoadElfContest();
 
             UpdateStatus(ServiceStatus.READY);
         }
@@ -1291,12 +1296,13 @@ namespace Backend
         }
         #endregion
         /// <summary>
-        /// Writes pending player data and logs, then saves all thrones.
+        /// Writes pending player data and logs, then saves all thrones and elf contests.
         /// </summary>
         void ICmdLine.save()
         {
             Flush();
             SaveThrone();
+            SaveElfContest();
         }
 
         void ICmdLine.SaveCrossServerThrone(int cid)

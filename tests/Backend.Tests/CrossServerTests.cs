@@ -89,6 +89,20 @@ public class CrossServerTests(World world)
     }
 
     [Fact]
+    public void ElfContestsAreLoadedUpdatedAndSaved()
+    {
+        using var c = Connect();
+        var elf = Assert.Single((JArray)c.Call("GetCrossServerElfContest", 7));
+        Assert.Equal("1 5 Holder", $"{elf["pid"]} {elf["integral"]} {elf["info"]["name"]}");
+        c.Call("UpdateElfContest", 7, new { sid = 90, pid = 1, integral = 9, winCount = 3, ElfExtra = new { } }, "g", true);
+        Assert.Equal(7, (int)c.Notice("OnElfContestChangeNotify")[0]);
+        Db.Until("9 3", "SELECT CONCAT(integral,' ',winCount) FROM t_cs_elfContest WHERE cid=7 AND pid=1");
+        Db.Exec("UPDATE t_cs_elfContest SET integral=0 WHERE cid=7 AND pid=1");
+        world.Cross.Run("save");
+        Db.Until("9 3", "SELECT CONCAT(integral,' ',winCount) FROM t_cs_elfContest WHERE cid=7 AND pid=1");
+    }
+
+    [Fact]
     public void PlayersOfOtherServersAreReadFromTheirDatabase()
     {
         using var c = Connect();

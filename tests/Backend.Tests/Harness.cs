@@ -180,6 +180,7 @@ public sealed class World : IDisposable
         (Main, MainPort) = Start($"Launch \"{Db.Conn}\"");
         (Cross, CrossPort) = Start($"LaunchCrossServer \"{Db.Conn}\" \"{Db.Conn}\"");
         Cross.WaitFor("加载跨服王座数据成功");
+        Cross.WaitFor("加载跨服精灵大师数据成功");
     }
 
     public (Proc, int) Start(string launch)
