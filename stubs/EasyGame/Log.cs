@@ -21,7 +21,7 @@ namespace EasyGame
             return args == null || args.Length == 0 ? format : string.Format(format, args);
         }
 
-        internal static void Write(LogLevel level, string text)
+        private static void Write(LogLevel level, string text)
         {
             lock (_disabled)
             {

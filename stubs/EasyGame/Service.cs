@@ -30,8 +30,8 @@ namespace EasyGame
 
         internal Task Register(string sessionId, string name) { return _conn.Call<object>("Register", sessionId, name); }
         public Task<ServiceInfo> GetServiceInfo(string name) { return _conn.Call<ServiceInfo>("GetServiceInfo", name); }
-        public void UpdateCustumInfo(string info) { _conn.Call<object>("UpdateCustumInfo", info); }
-        public void UpdateStatus(ServiceStatus status) { _conn.Call<object>("UpdateStatus", status); }
+        public void UpdateCustumInfo(string info) { _ = _conn.Call<object>("UpdateCustumInfo", info); }
+        public void UpdateStatus(ServiceStatus status) { _ = _conn.Call<object>("UpdateStatus", status); }
         internal void Close() { _conn.Close(); }
     }
 

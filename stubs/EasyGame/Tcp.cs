@@ -138,7 +138,7 @@ namespace EasyGame
             return result.ToObject<T>(JSON.Serializer);
         }
 
-        public void Close() { _client.Close(); }
+        internal void Close() { _client.Close(); }
 
         public void BeginPerformanceMonitor() { _perf = new PerformanceData("{0} messages, {1} bytes in {2:F0} s"); }
 

@@ -16,10 +16,11 @@ public class CommandTests(World world)
     }
 
     [Fact]
-    public void ProfileIsLoggedAfterAMinute()
+    public void ProfileAndFlushLoopRunEveryMinute()
     {
         using var c = new Client(world.MainPort);
-        c.Call("CheckSameName", 1, "x");
+        c.Call("CreatePlayer", Db.Key(22, 1), new { name = "Waiter", money = 1 }, new { units = "" });
+        c.Call("UpdatePlayerData", Db.Key(22, 1), new { name = "Waiter", money = 2 }, null);
         var mark = world.Main.Mark;
         world.Main.Run("PrintProfile");
         c.Call("CheckSameName", 1, "x");
@@ -28,6 +29,7 @@ public class CommandTests(World world)
         world.Main.WaitFor("messages", mark);
         world.Main.WaitFor("CheckSameName:", mark);
         world.Main.Type("PrintProfile");
+        Db.Until("2", "SELECT money FROM t_player WHERE sid=22");
     }
 
     [Fact]
