@@ -48,7 +48,9 @@ namespace EasyGame
             var client = new TcpClient();
             await client.ConnectAsync(uri, port);
 
-            var manager = new ServiceManager(new StreamConnection(client, null, null));
+            var conn = new StreamConnection(client);
+            conn.Listen(null, null);
+            var manager = new ServiceManager(conn);
             await manager.Register(sessionId, Name);
             ServiceManager = manager;
 

@@ -51,12 +51,17 @@ namespace EasyGame
 
         public IPEndPoint RemoteEndPoint { get; }
 
-        /// <summary>Reads lines on its own thread: calls go to onCall, answers to the caller waiting on them.</summary>
-        internal StreamConnection(TcpClient client, Action<StreamConnection, JObject> onCall, Action onClosed)
+        internal StreamConnection(TcpClient client)
         {
             _client = client;
             RemoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
             _writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false));
+        }
+
+        /// <summary>Reads lines on its own thread: calls go to onCall, answers to the caller waiting on them.</summary>
+        internal void Listen(Action<StreamConnection, JObject> onCall, Action onClosed)
+        {
+            var client = _client;
 
             new Thread(() =>
             {
@@ -189,7 +194,8 @@ namespace EasyGame
                     var ctx = _service.Context;
 
                     ctx.Post(_ => _clients.Add(session), null);
-                    session.Connection = new StreamConnection(client,
+                    session.Connection = new StreamConnection(client);
+                    session.Connection.Listen(
                         (conn, msg) => ctx.Post(_ => Dispatch(session, conn, msg), null),
                         () => ctx.Post(_ => _clients.Remove(session), null));
                 }
