@@ -52,7 +52,9 @@ public sealed class Proc : IDisposable
     public bool End(int seconds = 60)
     {
         _p.StandardInput.Close();
-        return _p.WaitForExit(seconds * 1000);
+        if (!_p.WaitForExit(seconds * 1000)) return false;
+        _p.WaitForExit(); // and the rest of its output
+        return true;
     }
 
     public void Dispose() { if (!_p.HasExited) _p.Kill(true); }
