@@ -59,15 +59,13 @@ namespace EasyGame
         }
 
         /// <summary>Reads lines on its own thread: calls go to onCall, answers to the caller waiting on them.</summary>
-        internal void Listen(Action<StreamConnection, JObject> onCall, Action onClosed)
+        internal void Listen(Action<JObject> onCall, Action onClosed)
         {
-            var client = _client;
-
             new Thread(() =>
             {
                 try
                 {
-                    var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+                    var reader = new StreamReader(_client.GetStream(), Encoding.UTF8);
                     string line;
 
                     while ((line = reader.ReadLine()) != null)
@@ -79,7 +77,7 @@ namespace EasyGame
                         catch (JsonException) { Log.Warning("not a JSON object: {0}", line); continue; }
 
                         if (msg["method"] != null)
-                            onCall?.Invoke(this, msg);
+                            onCall?.Invoke(msg);
                         else if ((long?)msg["id"] is long id && _pending.TryRemove(id, out var answer))
                         {
                             if (msg["error"] != null)
@@ -196,7 +194,7 @@ namespace EasyGame
                     ctx.Post(_ => _clients.Add(session), null);
                     session.Connection = new StreamConnection(client);
                     session.Connection.Listen(
-                        (conn, msg) => ctx.Post(_ => Dispatch(session, conn, msg), null),
+                        msg => ctx.Post(_ => Dispatch(session, msg), null),
                         () => ctx.Post(_ => _clients.Remove(session), null));
                 }
             }) { IsBackground = true }.Start();
@@ -208,7 +206,7 @@ namespace EasyGame
             return count < parameters.Length && parameters.Skip(count + 1).All(p => p.IsOptional);
         }
 
-        private async void Dispatch(Session session, StreamConnection conn, JObject msg)
+        private async void Dispatch(Session session, JObject msg)
         {
             var name = (string)msg["method"];
             var args = msg["args"] as JArray ?? new JArray();
@@ -251,7 +249,7 @@ namespace EasyGame
             PerfStatistic.Record(name, watch.Elapsed.TotalMilliseconds);
 
             if (msg["id"] != null)
-                conn.Send(answer);
+                session.Connection.Send(answer);
         }
     }
 }
