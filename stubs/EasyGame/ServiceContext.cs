@@ -84,7 +84,7 @@ namespace EasyGame
         /// <summary>
         /// Reads standard input on its own thread, a command a line: a method name of iface and its
         /// arguments, blank-separated, "…" for one with blanks. The call runs on this context. End of
-        /// input calls Exit.
+        /// input calls Exit. A command, and the task it returns, ends before the next line is read.
         /// </summary>
         public void LaunchCmdline(Type iface, object target)
         {
@@ -124,7 +124,9 @@ namespace EasyGame
                         continue;
                     }
 
-                    Post(_ => Invoke(method, target, args), null);
+                    var done = new TaskCompletionSource<Task>();
+                    Post(_ => done.SetResult(Invoke(method, target, args)), null);
+                    done.Task.Unwrap().Wait();
                 }
 
                 Exit();
@@ -138,16 +140,16 @@ namespace EasyGame
             return method.Name + string.Concat(method.GetParameters().Select(p => " " + p.Name + ":" + p.ParameterType.Name));
         }
 
-        private static void Invoke(MethodInfo method, object target, object[] args)
+        private static async Task Invoke(MethodInfo method, object target, object[] args)
         {
             try
             {
                 if (method.Invoke(target, args) is Task task)
-                    task.ContinueWith(t => Log.Error("{0} failed: {1}", method.Name, t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
+                    await task;
             }
-            catch (TargetInvocationException ex)
+            catch (Exception ex)
             {
-                Log.Error("{0} failed: {1}", method.Name, ex.InnerException);
+                Log.Error("{0} failed: {1}", method.Name, (ex as TargetInvocationException)?.InnerException ?? ex);
             }
         }
     }
