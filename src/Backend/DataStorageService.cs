@@ -778,12 +778,12 @@ namespace Backend
                         tid = data.tid,
                         id = player.id,
                         info = player.info,
-                        units = player.extra[UNITS],
-                        battleProgress = player.extra[BATTLEPROGRESS],
-                        home = player.extra[HOME],
-                        newEquips = player.extra[NEWEQUIPS],
-                        team = player.extra[TEAM],
-                        throne = player.extra[THRONE],
+                        units = player.extra.GetValueOrDefault(UNITS),
+                        battleProgress = player.extra.GetValueOrDefault(BATTLEPROGRESS),
+                        home = player.extra.GetValueOrDefault(HOME),
+                        newEquips = player.extra.GetValueOrDefault(NEWEQUIPS),
+                        team = player.extra.GetValueOrDefault(TEAM),
+                        throne = player.extra.GetValueOrDefault(THRONE),
                         rank = py.rank,
                     });
                 }
@@ -808,13 +808,13 @@ namespace Backend
             {
                 sid = pk.sid,
                 pid = pk.pid,
-                battleProgress = player.extra[BATTLEPROGRESS],
-                home = player.extra[HOME],
+                battleProgress = player.extra.GetValueOrDefault(BATTLEPROGRESS),
+                home = player.extra.GetValueOrDefault(HOME),
                 info = player.info,
                 integral = data.integral,
-                newEquips = player.extra[NEWEQUIPS],
-                team = player.extra[TEAM],
-                units = player.extra[UNITS],
+                newEquips = player.extra.GetValueOrDefault(NEWEQUIPS),
+                team = player.extra.GetValueOrDefault(TEAM),
+                units = player.extra.GetValueOrDefault(UNITS),
                 winCount = data.winCount,
                 ElfExtra = JSON.Parse<CrossServerElfExtra>(data.extra)
             };

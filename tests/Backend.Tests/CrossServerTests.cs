@@ -46,12 +46,13 @@ public class CrossServerTests(World world)
     [Fact]
     public void LoadWandDataReadsTheThronesAgain()
     {
-        Db.Exec("INSERT INTO t_throne VALUES(9,1,'[{\"rank\":1,\"key\":{\"sid\":90,\"pid\":1}}]')");
+        Db.Exec("INSERT INTO t_throne VALUES(9,1,'[{\"rank\":1,\"key\":{\"sid\":90,\"pid\":1}},{\"rank\":2,\"key\":{\"sid\":90,\"pid\":3}}]')");
         world.Cross.Run("LoadWandData");
         using var c = Connect();
         var watch = System.Diagnostics.Stopwatch.StartNew();
         while (c.Call("GetThrone", 9).Type == JTokenType.Null && watch.Elapsed.TotalSeconds < 10) Thread.Sleep(100);
         Assert.Equal("Holder", (string)Seat(c.Call("GetThrone", 9), 1)["info"]["name"]);
+        Assert.Equal("Bare", (string)Seat(c.Call("GetThrone", 9), 2)["info"]["name"]); // no storage row
         Assert.Equal(2, ((JArray)c.Call("GetThrone", 7)).Count);
     }
 
@@ -94,6 +95,7 @@ public class CrossServerTests(World world)
         using var c = Connect();
         var elf = Assert.Single((JArray)c.Call("GetCrossServerElfContest", 7));
         Assert.Equal("1 5 Holder", $"{elf["pid"]} {elf["integral"]} {elf["info"]["name"]}");
+        Assert.Equal("Bare", (string)Assert.Single((JArray)c.Call("GetCrossServerElfContest", 8))["info"]["name"]);
         c.Call("UpdateElfContest", 7, new { sid = 90, pid = 1, integral = 9, winCount = 3, ElfExtra = new { } }, "g", true);
         Assert.Equal(7, (int)c.Notice("OnElfContestChangeNotify")[0]);
         Db.Until("9 3", "SELECT CONCAT(integral,' ',winCount) FROM t_cs_elfContest WHERE cid=7 AND pid=1");

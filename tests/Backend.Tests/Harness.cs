@@ -167,10 +167,10 @@ public sealed class World : IDisposable
         foreach (var table in Db.Column("SELECT table_name FROM information_schema.tables WHERE table_schema=DATABASE()"))
             Db.Exec($"TRUNCATE TABLE `{table}`");
         Db.Exec("INSERT INTO gm_game_server VALUES(90,@p0)", Db.Conn);
-        Db.Exec("INSERT INTO t_player(sid,pid,name,money,lastActive) VALUES(90,1,'Holder',5,NOW()),(90,2,'Gone',0,NOW()-INTERVAL 3 DAY)");
+        Db.Exec("INSERT INTO t_player(sid,pid,name,money,lastActive) VALUES(90,1,'Holder',5,NOW()),(90,2,'Gone',0,NOW()-INTERVAL 3 DAY),(90,3,'Bare',0,NULL)");
         Db.Exec("INSERT INTO t_player_storage VALUES(90,1,'u','b','h','n','t','th',NULL),(90,2,'','','','','','',NULL)");
         Db.Exec("INSERT INTO t_throne VALUES(7,1,'[{\"rank\":1,\"key\":{\"sid\":90,\"pid\":1}},{\"rank\":2,\"key\":{\"sid\":0,\"pid\":0}}]')");
-        Db.Exec("INSERT INTO t_cs_elfContest VALUES(7,90,1,5,2,'{}'),(7,90,999,1,1,'{}')");
+        Db.Exec("INSERT INTO t_cs_elfContest VALUES(7,90,1,5,2,'{}'),(7,90,999,1,1,'{}'),(8,90,3,1,0,'{}')");
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
