@@ -841,9 +841,8 @@ namespace Backend
         }
 
         /// <summary>
-        /// Exceptions raised after the first await are only logged, and the caller is never told
-        /// that the insert failed. The duplicate check throws into the returned task, so it reaches
-        /// the caller.
+        /// The duplicate check and a failed insert throw into the returned task, so both reach the
+        /// caller.
         /// </summary>
         private async Task CreatePlayer(long playerKey, PlayerInfoData info, Dictionary<string, string> extra)
         {
@@ -861,8 +860,8 @@ namespace Backend
                 // finds it whatever the case it is asked in.
                 _allNames[pk.sid].Add(info.name);
 
-                // The cache is updated before the database writes, so a failed insert leaves a
-                // player that is only in memory.
+                // The cache is updated before the database writes, and a failed insert takes the
+                // player out of it again.
                 _playerData.Add(playerKey, new PlayerData() { id = pk, info = info, extra = extra });
 
                 var parameters = new object[2 + PlayerInfoDataFields.Length];
@@ -892,6 +891,8 @@ namespace Backend
             catch (Exception ex)
             {
                 Log.Error("Write failed. {0}", ex.Message);
+                _playerData.Remove(playerKey);
+                throw;
             }
         }
 

@@ -32,6 +32,8 @@ public class StorageTests(World world)
         Db.Until("u", "SELECT units FROM t_player_storage WHERE sid=2 AND pid=1");
         var again = c.Answer("CreatePlayer", K(2, 1), new { name = "Again" }, Extra());
         Assert.Equal("-2 player already exist!", $"{again["code"]} {again["error"]}");
+        Assert.Contains("colour", (string)c.Answer("CreatePlayer", K(2, 2), new { name = "Broken" }, new { colour = "red" })["error"]);
+        Assert.Empty(c.Call("QueryPlayer", K(2, 2), null)["extra"]);
     }
 
     [Fact]
