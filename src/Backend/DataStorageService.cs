@@ -1284,7 +1284,7 @@ namespace Backend
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("", ex.Message, ex.StackTrace);
+                    Log.Error("update servers failed. error:{0}\ncall stack:{1}", ex.Message, ex.StackTrace);
                 }
 
                 await Context.Delay(1000 * 60);

@@ -15,12 +15,12 @@ namespace Backend
 			AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
 			{
 				Exception ex = (Exception) e.ExceptionObject;
-				// Each nested inner exception is logged on the way down, so the fatal entry
+				// Each exception that wraps another is logged on the way down, so the fatal entry
 				// reports only the innermost one.
 				while (ex.InnerException != null)
 				{
-					ex = ex.InnerException;
 					Log.Error("Error message: {0}\n\tCall Stack:{1}", ex.Message, ex.StackTrace);
+					ex = ex.InnerException;
 				}
 
 				//发生致命bug
@@ -29,24 +29,27 @@ namespace Backend
 				context.Exit();
 			};
 
+			PokemonBackend.PokemonDataStorageService pkDataStorage = null;
 			try
 			{
 				Console.InputEncoding = Encoding.UTF8;
 				Console.OutputEncoding = Encoding.UTF8;
 				System.Threading.Thread.CurrentThread.Name = "Main";
 
-				var pkDataStorage = new PokemonBackend.PokemonDataStorageService();
+				pkDataStorage = new PokemonBackend.PokemonDataStorageService();
 				context.LaunchCmdline(typeof(ICmdLine), pkDataStorage);
 				context.Run();
 
 				Log.Info("service exit");
-				// Runs only when Run returns normally; an exception skips Close and goes to the
-				// catch below.
-				pkDataStorage.Close();
 			}
 			catch (Exception e)
 			{
 				Log.Error("service failed. error:{0}\ncall stack:{1}", e.Message, e.StackTrace);
+			}
+			finally
+			{
+				// Runs whether Run returns normally or throws.
+				pkDataStorage?.Close();
 			}
 		}
 	}
