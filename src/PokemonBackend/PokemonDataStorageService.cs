@@ -474,8 +474,8 @@ namespace PokemonBackend
             string ss = string.Join(",", sids.Select(s => s.ToString()));
             DateTime now = DateTime.Now;
             var newActivties = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=0 AND start<@p0 AND end>@p0 and sid in({0});",ss), now);
-            var currActivties = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=1 AND start<@p0 AND end>@p0; UPDATE t_activities SET state=1 WHERE state=0 AND start<@p0 AND end>@p0 and sid in({0});",ss), now);
-            var endActivties = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=1 AND (start>@p0 OR end<@p0); UPDATE t_activities SET state=2 WHERE state=1 AND (start>@p0 OR end<@p0) and sid in({0});",ss), now);
+            var currActivties = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=1 AND start<@p0 AND end>@p0 and sid in({0}); UPDATE t_activities SET state=1 WHERE state=0 AND start<@p0 AND end>@p0 and sid in({0});",ss), now);
+            var endActivties = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=1 AND (start>@p0 OR end<@p0) and sid in({0}); UPDATE t_activities SET state=2 WHERE state=1 AND (start>@p0 OR end<@p0) and sid in({0});",ss), now);
             if (newActivties.Count > 0 || currActivties.Count > 0 || endActivties.Count > 0)
                 IDataStorageNotifyProxy.OnActivities(session.Connection, newActivties, currActivties, endActivties);
         }
@@ -666,8 +666,8 @@ namespace PokemonBackend
                 msgs = new List<Message>();
                 _cachedMessages[cid] = msgs;
             }
-            int count = msgs.Count;
             msgs.Add(msg);
+            int count = msgs.Count;
             if (count > limit)
             {
                 msgs.RemoveRange(0, count - limit);

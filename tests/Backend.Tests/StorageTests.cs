@@ -241,10 +241,12 @@ public class StorageTests(World world)
         Assert.Equal(ids[1], (int)Assert.Single((JArray)c.Call("LoadActivities", 2, 16, DateTime.Now, false))["id"]);
         c.Call("HandleActivities", 2, ids[0]);
         Assert.Equal(new[] { "2", "2" }, Db.Column("SELECT state FROM t_activities WHERE sid=16 ORDER BY id"));
-        Db.Exec("INSERT INTO t_activities(sid,state,start,end) VALUES(16,0,NOW()-INTERVAL 1 DAY,NOW()+INTERVAL 1 DAY)");
+        Db.Exec("INSERT INTO t_activities(sid,state,start,end) VALUES(16,0,NOW()-INTERVAL 1 DAY,NOW()+INTERVAL 1 DAY),(17,1,NOW()-INTERVAL 1 DAY,NOW()+INTERVAL 1 DAY)");
         c.Call("LoadActivitiesIn", new[] { 16 });
-        Assert.Single(c.Notice("OnActivities")[0]);
-        c.Call("ClearActivityData", "DELETE FROM t_activities WHERE sid=16");
+        notice = c.Notice("OnActivities");
+        Assert.Single(notice[0]);
+        Assert.Empty(notice[1]); // sid 17's
+        c.Call("ClearActivityData", "DELETE FROM t_activities WHERE sid IN(16,17)");
         Assert.Empty(Db.Column("SELECT id FROM t_activities WHERE sid=16"));
     }
 
