@@ -884,9 +884,9 @@ namespace Backend
                 for (int i = 0; i < pairs.Count; ++i)
                     parameters[i + 2] = pairs[i].Value;
 
-                await Game.DatabaseMysql.ExecuteSQLAsync(string.Format("INSERT INTO t_player_storage(sid,pid,{0}) VALUES(@p0,@p1,{1});",
-                    string.Join(",", pairs.Select(p => "`" + p.Key.Replace("`", "``") + "`")),
-                    string.Join(",", Util.Range(2, 2 + extra.Count).Select(i => "@p" + i))), parameters);
+                await Game.DatabaseMysql.ExecuteSQLAsync(string.Format("INSERT INTO t_player_storage(sid,pid{0}) VALUES(@p0,@p1{1});",
+                    string.Concat(pairs.Select(p => ",`" + p.Key.Replace("`", "``") + "`")),
+                    string.Concat(Util.Range(2, 2 + extra.Count).Select(i => ",@p" + i))), parameters);
             }
             catch (Exception ex)
             {

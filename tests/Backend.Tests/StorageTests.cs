@@ -34,6 +34,8 @@ public class StorageTests(World world)
         Assert.Equal("-2 player already exist!", $"{again["code"]} {again["error"]}");
         Assert.Contains("colour", (string)c.Answer("CreatePlayer", K(2, 2), new { name = "Broken" }, new { colour = "red" })["error"]);
         Assert.Empty(c.Call("QueryPlayer", K(2, 2), null)["extra"]);
+        c.Call("CreatePlayer", K(2, 3), new { name = "Plain" }, new { });
+        Db.Until("1", "SELECT COUNT(*) FROM t_player_storage WHERE sid=2 AND pid=3");
     }
 
     [Fact]
