@@ -327,9 +327,9 @@ namespace PokemonBackend
         public void LoadActivities(Session session, int sid)
         {
             DateTime now = DateTime.Now;
-            var newActivties = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 0 AND start < @p0 AND end > @p0;", now);
-            var currActivties = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 1 AND start < @p0 AND end > @p0; UPDATE t_activities SET state=1 WHERE state = 0 AND start < @p0 AND end > @p0;", now);
-            var endActivties = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 1 AND (start > @p0 OR end < @p0); UPDATE t_activities SET state=2 WHERE state = 1 AND (start > @p0 OR end < @p0);", now);
+            var newActivties = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 0 AND start < @p0 AND end > @p0 AND sid=@p1;", now, sid);
+            var currActivties = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 1 AND start < @p0 AND end > @p0 AND sid=@p1; UPDATE t_activities SET state=1 WHERE state = 0 AND start < @p0 AND end > @p0 AND sid=@p1;", now, sid);
+            var endActivties = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 1 AND (start > @p0 OR end < @p0) AND sid=@p1; UPDATE t_activities SET state=2 WHERE state = 1 AND (start > @p0 OR end < @p0) AND sid=@p1;", now, sid);
             if( newActivties.Count>0 ||  currActivties.Count>0 || endActivties.Count>0)
                 IDataStorageNotifyProxy.OnActivities(session.Connection, newActivties, currActivties, endActivties);
         }

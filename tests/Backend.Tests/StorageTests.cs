@@ -231,12 +231,13 @@ public class StorageTests(World world)
     [Fact]
     public void ActivitiesMoveThroughTheirStates()
     {
-        Db.Exec("INSERT INTO t_activities(sid,state,start,end) VALUES(16,0,NOW()-INTERVAL 1 DAY,NOW()+INTERVAL 1 DAY),(16,1,NOW()-INTERVAL 2 DAY,NOW()-INTERVAL 1 DAY)");
+        Db.Exec("INSERT INTO t_activities(sid,state,start,end) VALUES(16,0,NOW()-INTERVAL 1 DAY,NOW()+INTERVAL 1 DAY),(16,1,NOW()-INTERVAL 2 DAY,NOW()-INTERVAL 1 DAY),(17,0,NOW()-INTERVAL 1 DAY,NOW()+INTERVAL 1 DAY)");
         var ids = Db.Column("SELECT id FROM t_activities WHERE sid=16 ORDER BY id").Select(int.Parse).ToArray();
         using var c = Connect();
         c.Call("LoadActivities", 16);
         var notice = c.Notice("OnActivities");
-        Assert.Contains(notice[0], a => (int)a["id"] == ids[0]);
+        Assert.Equal(ids[0], (int)Assert.Single(notice[0])["id"]);
+        Assert.Equal("0", Db.Scalar("SELECT state FROM t_activities WHERE sid=17")); // another server's
         Assert.Contains(notice[2], a => (int)a["id"] == ids[1]);
         Assert.Equal(new[] { "1", "2" }, Db.Column("SELECT state FROM t_activities WHERE sid=16 ORDER BY id"));
         Assert.Equal(ids[0], (int)Assert.Single((JArray)c.Call("LoadActivities", 1, 16, DateTime.Now))["id"]);
