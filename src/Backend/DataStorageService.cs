@@ -570,11 +570,11 @@ namespace Backend
         /// </summary>
         public void SendDailyThroneReward()
         {
-            foreach (var throneDtas in _wangsData.Values)
+            foreach (var thrones in _wangsData.Values)
             {
-                if (throneDtas != null)
+                if (thrones != null)
                 {
-                    foreach (var throne in throneDtas)
+                    foreach (var throne in thrones)
                     {
                         // Empty throne seats carry a zero id, so they get no reward.
                         if ((long)throne.id != 0)
@@ -602,9 +602,9 @@ namespace Backend
                 }
             }
 
-            foreach (Session id in _holder.Clients)
+            foreach (Session client in _holder.Clients)
             {
-                IPokemonCrossServerNotifyProxy.OnNewMail(id.Connection, CrossServerMailType.Throne);
+                IPokemonCrossServerNotifyProxy.OnNewMail(client.Connection, CrossServerMailType.Throne);
             }
         }
         #endregion
@@ -635,9 +635,9 @@ namespace Backend
             for (int i = 0; i < elfData.Count; i++)
             {
                 var elf = elfData[i];
-                // ToCossServerElfInfo returns null for unknown players; they are left out, since
+                // ToCrossServerElfInfo returns null for unknown players; they are left out, since
                 // SaveElfContest and the readers of these lists take every entry as a player.
-                var elfInfo = await ToCossServerElfInfo(elf);
+                var elfInfo = await ToCrossServerElfInfo(elf);
 
                 if (elfInfo == null)
                     continue;
@@ -754,22 +754,22 @@ namespace Backend
         /// </summary>
         public async Task<List<ThroneInfo>> ToThroneInfo(ThroneData data)
         {
-            var pys = JSON.Parse<List<ThroneExtDB>>(data.throneExt);
+            var seats = JSON.Parse<List<ThroneExtDB>>(data.throneExt);
             var info = new List<ThroneInfo>();
-            foreach (var py in pys)
+            foreach (var seat in seats)
             {
-                var pk = new PlayerKey(py.key.sid, py.key.pid);
+                var pk = new PlayerKey(seat.key.sid, seat.key.pid);
 
                 var player = await QueryCrossServerPlayer(pk);
 
                 
                 if (player == null)
                 {
-                    info.Add(new ThroneInfo() { tid = data.tid, rank = py.rank });
+                    info.Add(new ThroneInfo() { tid = data.tid, rank = seat.rank });
                     // A zero key is an empty seat, which is expected, so only non-zero keys are
                     // logged.
-                    if((long)py.key!=0)
-                        Log.Error("未发现的王座玩家数据:sid:{0} pid:{1}", py.key.sid, py.key.pid);
+                    if((long)seat.key!=0)
+                        Log.Error("未发现的王座玩家数据:sid:{0} pid:{1}", seat.key.sid, seat.key.pid);
                 }
                 else
                 {
@@ -784,14 +784,14 @@ namespace Backend
                         newEquips = player.extra.GetValueOrDefault(NEWEQUIPS),
                         team = player.extra.GetValueOrDefault(TEAM),
                         throne = player.extra.GetValueOrDefault(THRONE),
-                        rank = py.rank,
+                        rank = seat.rank,
                     });
                 }
             }
             return info;
         }
 
-        public async Task<CrossServerElfInfo> ToCossServerElfInfo(CrossServerElfDB data)
+        public async Task<CrossServerElfInfo> ToCrossServerElfInfo(CrossServerElfDB data)
         {
 
             PlayerKey pk = new PlayerKey(data.sid, data.pid);
@@ -1157,9 +1157,9 @@ namespace Backend
 
             // Every name ever used, not just those of active players, is loaded so that name
             // checks cover the whole table.
-            var stringFromDBs = Game.DatabaseMysql.QueryObjects<NameFromDB>("SELECT sid,name FROM t_player;");
+            var names = Game.DatabaseMysql.QueryObjects<NameFromDB>("SELECT sid,name FROM t_player;");
 
-            foreach (var n in stringFromDBs)
+            foreach (var n in names)
             {
                 if (!_allNames.ContainsKey(n.sid))
                     _allNames.Add(n.sid, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
@@ -1766,13 +1766,13 @@ namespace Backend
             await Game.DatabaseMysql.ExecuteSQLAsync("update t_player_recharge set state=@p1 where id=@p0;", id, state);
         }
 
-        public Task<List<EventItemData>> LoadActivities(Session session, EventState state, int sid, DateTime now, bool args = true)
+        public Task<List<EventItemData>> LoadActivities(Session session, EventState state, int sid, DateTime now, bool running = true)
         {
             var sb = new StringBuilder("select * FROM t_activities WHERE state = @p0 ");
 
             // true selects events running at now. false selects those not yet started or already
             // ended. Both forms filter on the same state and sid.
-            if (args)
+            if (running)
                 sb.Append("AND start<@p1 AND end>@p1 and sid=@p2;");
             else
                 sb.Append("AND (start>@p1 OR end<@p1) and sid=@p2;");

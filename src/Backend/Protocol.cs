@@ -124,7 +124,7 @@ namespace Backend
         Task<OrderItem> QueryRechargeOrder(Session session, int sid, int pid, string orderid);
         Task<List<OrderItem>> QueryRechargeOrders(Session session, int sid, int pid);
         Task UpdateRechargeOrderState(Session session, int id, int state);
-        Task<List<EventItemData>> LoadActivities(Session session, EventState state, int sid, DateTime now, bool args = true);
+        Task<List<EventItemData>> LoadActivities(Session session, EventState state, int sid, DateTime now, bool running = true);
         Task HandleActivities(Session session, EventState set, int eventId);
         Task RestorePoint(Session session, Dictionary<string, string> data, PlayerInfoData info, long pk);
     }

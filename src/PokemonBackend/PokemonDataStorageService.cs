@@ -327,11 +327,11 @@ namespace PokemonBackend
         public void LoadActivities(Session session, int sid)
         {
             DateTime now = DateTime.Now;
-            var newActivties = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 0 AND start < @p0 AND end > @p0 AND sid=@p1;", now, sid);
-            var currActivties = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 1 AND start < @p0 AND end > @p0 AND sid=@p1; UPDATE t_activities SET state=1 WHERE state = 0 AND start < @p0 AND end > @p0 AND sid=@p1;", now, sid);
-            var endActivties = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 1 AND (start > @p0 OR end < @p0) AND sid=@p1; UPDATE t_activities SET state=2 WHERE state = 1 AND (start > @p0 OR end < @p0) AND sid=@p1;", now, sid);
-            if( newActivties.Count>0 ||  currActivties.Count>0 || endActivties.Count>0)
-                IDataStorageNotifyProxy.OnActivities(session.Connection, newActivties, currActivties, endActivties);
+            var newActivities = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 0 AND start < @p0 AND end > @p0 AND sid=@p1;", now, sid);
+            var currActivities = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 1 AND start < @p0 AND end > @p0 AND sid=@p1; UPDATE t_activities SET state=1 WHERE state = 0 AND start < @p0 AND end > @p0 AND sid=@p1;", now, sid);
+            var endActivities = Game.DatabaseMysql.QueryObjects<ActivityData>("select * FROM t_activities WHERE state = 1 AND (start > @p0 OR end < @p0) AND sid=@p1; UPDATE t_activities SET state=2 WHERE state = 1 AND (start > @p0 OR end < @p0) AND sid=@p1;", now, sid);
+            if( newActivities.Count>0 ||  currActivities.Count>0 || endActivities.Count>0)
+                IDataStorageNotifyProxy.OnActivities(session.Connection, newActivities, currActivities, endActivities);
         }
         public async Task<int> CreatePokemonGuild(Session session, PokemonGuildData guildData)
         {
@@ -471,13 +471,13 @@ namespace PokemonBackend
         }
         public async Task LoadActivitiesIn(Session session, int[] sids)
         {
-            string ss = string.Join(",", sids.Select(s => s.ToString()));
+            string sidList = string.Join(",", sids.Select(s => s.ToString()));
             DateTime now = DateTime.Now;
-            var newActivties = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=0 AND start<@p0 AND end>@p0 and sid in({0});",ss), now);
-            var currActivties = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=1 AND start<@p0 AND end>@p0 and sid in({0}); UPDATE t_activities SET state=1 WHERE state=0 AND start<@p0 AND end>@p0 and sid in({0});",ss), now);
-            var endActivties = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=1 AND (start>@p0 OR end<@p0) and sid in({0}); UPDATE t_activities SET state=2 WHERE state=1 AND (start>@p0 OR end<@p0) and sid in({0});",ss), now);
-            if (newActivties.Count > 0 || currActivties.Count > 0 || endActivties.Count > 0)
-                IDataStorageNotifyProxy.OnActivities(session.Connection, newActivties, currActivties, endActivties);
+            var newActivities = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=0 AND start<@p0 AND end>@p0 and sid in({0});",sidList), now);
+            var currActivities = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=1 AND start<@p0 AND end>@p0 and sid in({0}); UPDATE t_activities SET state=1 WHERE state=0 AND start<@p0 AND end>@p0 and sid in({0});",sidList), now);
+            var endActivities = await Game.DatabaseMysql.QueryObjectsAsync<ActivityData>(string.Format("select * FROM t_activities WHERE state=1 AND (start>@p0 OR end<@p0) and sid in({0}); UPDATE t_activities SET state=2 WHERE state=1 AND (start>@p0 OR end<@p0) and sid in({0});",sidList), now);
+            if (newActivities.Count > 0 || currActivities.Count > 0 || endActivities.Count > 0)
+                IDataStorageNotifyProxy.OnActivities(session.Connection, newActivities, currActivities, endActivities);
         }
         public async Task<List<PlayerRankData>> LoadPlayerRankDatas(Session session, int sid, int from, int count)
         {
@@ -640,7 +640,7 @@ namespace PokemonBackend
             UpdatePokemonElfTask(sid, taskID, pmids, lastTime);
         }
 
-        public void CreatePokemonElfTask(Session ssssion, int sid, int taskID, string pmids, DateTime lastTime)
+        public void CreatePokemonElfTask(Session session, int sid, int taskID, string pmids, DateTime lastTime)
         {
             CreatePokemonElfTask(sid, taskID, pmids, lastTime);
         }
@@ -651,10 +651,10 @@ namespace PokemonBackend
         }
 
         //保存世界奇遇
-        public void SaveWorldTreasure(Session session, WordTreasureDB DB)
+        public void SaveWorldTreasure(Session session, WordTreasureDB treasure)
         {
             string sql = string.Format("insert into t_treasure(sid,id,tid,treasureitems) values(@p0,@p1,@p2,@p3)");
-            Game.DatabaseMysql.ExecuteNonQueryAsync(sql, DB.sid, DB.id,DB.tid,DB.treasureitems);
+            Game.DatabaseMysql.ExecuteNonQueryAsync(sql, treasure.sid, treasure.id,treasure.tid,treasure.treasureitems);
         }
 
         public async void AddCacheMessage(Session session, Message msg,int cid)
@@ -690,37 +690,37 @@ namespace PokemonBackend
 
         public List<ThroneInfo> GetThrone(Session session, int cid)
         {
-            List<ThroneInfo> throneinfo;
-            if (!_wangsData.TryGetValue(cid, out throneinfo))
+            List<ThroneInfo> thrones;
+            if (!_wangsData.TryGetValue(cid, out thrones))
                 Log.Error("not found thrones cid:{0}", cid);
-            return throneinfo;
+            return thrones;
         }
-        public bool UpdateThroneInfo(ref ThroneInfo outPut, ThroneInfo data)
+        public bool UpdateThroneInfo(ref ThroneInfo target, ThroneInfo data)
         {
-            if (outPut.id != data.id)
+            if (target.id != data.id)
             {
-                outPut.id = data.id;
+                target.id = data.id;
                 return true;
             }
-            if (data.info != null) outPut.info = data.info;
-            if (!string.IsNullOrEmpty(data.home)) outPut.home = data.home;
-            if (!string.IsNullOrEmpty(data.battleProgress)) outPut.battleProgress = data.battleProgress;
-            if (!string.IsNullOrEmpty(data.newEquips)) outPut.newEquips = data.newEquips;
-            if (!string.IsNullOrEmpty(data.team)) outPut.team = data.team;
-            if (!string.IsNullOrEmpty(data.throne)) outPut.throne = data.throne;
-            if (!string.IsNullOrEmpty(data.units)) outPut.units = data.units;
+            if (data.info != null) target.info = data.info;
+            if (!string.IsNullOrEmpty(data.home)) target.home = data.home;
+            if (!string.IsNullOrEmpty(data.battleProgress)) target.battleProgress = data.battleProgress;
+            if (!string.IsNullOrEmpty(data.newEquips)) target.newEquips = data.newEquips;
+            if (!string.IsNullOrEmpty(data.team)) target.team = data.team;
+            if (!string.IsNullOrEmpty(data.throne)) target.throne = data.throne;
+            if (!string.IsNullOrEmpty(data.units)) target.units = data.units;
             return false;
         }
 
         public void UpdateThrone(Session session, int cid, string guid, List<ThroneInfo> all, List<ThroneData> reward, bool notify)
         {
-            List<ThroneInfo> throneinfo;
-            if (!_wangsData.TryGetValue(cid, out throneinfo))
+            List<ThroneInfo> thrones;
+            if (!_wangsData.TryGetValue(cid, out thrones))
             {
                 if (reward != null)
                 {
-                    throneinfo = new List<ThroneInfo>(); 
-                    _wangsData.Add(cid,throneinfo);
+                    thrones = new List<ThroneInfo>(); 
+                    _wangsData.Add(cid,thrones);
                 }
                 else
                 {
@@ -732,9 +732,9 @@ namespace PokemonBackend
             {
                 foreach (ThroneInfo item in all)
                 {
-                    ThroneInfo throneInfo = throneinfo.FirstOrDefault(e => e.tid == item.tid && e.rank == item.rank);
+                    ThroneInfo throneInfo = thrones.FirstOrDefault(e => e.tid == item.tid && e.rank == item.rank);
                     if (throneInfo == null)
-                        throneinfo.Add(item);
+                        thrones.Add(item);
                     else
                         UpdateThroneInfo(ref throneInfo, item);
                 }

@@ -189,7 +189,7 @@ namespace PokemonBackend
         void UpdatePokemonBeastData(Session session, int sid, int week, string items, DateTime lastTime, int taskWeek);
         void CreatePokemonElfTask(Session session, int sid, int taskID, string pmids, DateTime lastTime);
         void UpdatePokemonElfTask(Session session, int sid, int taskID, string pmids, DateTime lastTime);
-        void SaveWorldTreasure(Session session, WordTreasureDB DB);
+        void SaveWorldTreasure(Session session, WordTreasureDB treasure);
     }
 
     /// <summary>Notifications from the cross-server service to the game servers.</summary>
