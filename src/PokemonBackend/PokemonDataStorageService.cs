@@ -13,7 +13,7 @@ namespace PokemonBackend
         private void UpdateRechargeState(int id)
         {
             string sql = "update t_player_recharge set state=@p1 where id=@p0;";
-            Game.DatabaseMysql.ExecuteSQL(sql, id, 1);
+            Game.DatabaseMysql.ExecuteSQL(sql, id, (int)RechargeOrderState.HANDLED);
         }
 
         private async Task<PvpInfoData> LoadPokemonPvPInfo(long playerKey)
@@ -190,7 +190,7 @@ namespace PokemonBackend
         public async Task LoadRechargeOrders(Session session)
         {
             string sql = "select * from t_player_recharge where state=@p0;";
-            var orders = await Game.DatabaseMysql.QueryObjectsAsync<OrderItem>(sql, 0);
+            var orders = await Game.DatabaseMysql.QueryObjectsAsync<OrderItem>(sql, (int)RechargeOrderState.UNHANDLE);
             if (orders.Count > 0)
                 IDataStorageNotifyProxy.OnPlayerRecharge(session.Connection, orders);
         }
@@ -465,7 +465,7 @@ namespace PokemonBackend
         public async Task LoadRechargeOrdersIn(Session session, int[] sids)
         {
             string sql = string.Format("select * from t_player_recharge where state=@p0 and sid in({0});", string.Join(",", sids.Select(sid => sid.ToString())));
-            var orders = await Game.DatabaseMysql.QueryObjectsAsync<OrderItem>(sql, 0);
+            var orders = await Game.DatabaseMysql.QueryObjectsAsync<OrderItem>(sql, (int)RechargeOrderState.UNHANDLE);
             if (orders.Count > 0)
                 IDataStorageNotifyProxy.OnPlayerRecharge(session.Connection, orders);
         }
