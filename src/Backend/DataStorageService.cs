@@ -504,8 +504,7 @@ namespace Backend
             }
 
             
-            var player = await LoadPlayerUseConn(server.connectionString, (long)pk);
-            return player;
+            return await LoadPlayerUseConn(server.connectionString, (long)pk);
         }
         #endregion
 

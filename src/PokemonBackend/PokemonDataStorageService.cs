@@ -41,16 +41,14 @@ namespace PokemonBackend
         private async Task<List<PvpInfoData>> LoadPokemonPvPRankList(int from, int count)
         {
             string sql = "select * from t_player_pvp limit @p0,@p1;";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PvpInfoData>(sql, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PvpInfoData>(sql, from, count);
         }
         private async Task<List<PvpInfoData>> LoadPokemonPvPInfoData(int sid, int from, int count)
         {
             string sql = "select * from t_player_pvp where sid=@p0 limit @p1,@p2;";
             if (sid <= 0)
                 sql = "select * from t_player_pvp limit @p1,@p2;";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PvpInfoData>(sql, sid, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PvpInfoData>(sql, sid, from, count);
         }
 
         private async Task<PetPvpInfoData> LoadPokemonPetPvPInfo(long playerKey)
@@ -78,16 +76,14 @@ namespace PokemonBackend
         private async Task<List<PetPvpInfoData>> LoadPokemonPetPvPRankList(int from, int count)
         {
             string sql = "select * from t_player_petpvp limit @p0,@p1;";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PetPvpInfoData>(sql, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PetPvpInfoData>(sql, from, count);
         }
         private async Task<List<PetPvpInfoData>> LoadPokemonPetPvPInfoData(int sid, int from, int count)
         {
             string sql = "select * from t_player_petpvp where sid=@p0 limit @p1,@p2;";
             if (sid <= 0)
                 sql = "select * from t_player_petpvp limit @p1,@p2;";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PetPvpInfoData>(sql, sid, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PetPvpInfoData>(sql, sid, from, count);
         }
 
         private async Task<List<PokemonPlayerRankData>> LoadPokemonPetPvPRankList(int sid, int from, int count)
@@ -95,8 +91,7 @@ namespace PokemonBackend
             string sql = "select t_player_petpvp.rank,t_player_petpvp.score as value,t_player.sid,t_player.pid,t_player.name,t_player.gender,t_player.icon,t_player.level,t_player.money,t_player.exp,t_player.energy,t_player.gem,t_player.recharge,t_player.fight,t_player.lastActive from t_player_petpvp,t_player where t_player_petpvp.sid=t_player.sid and t_player_petpvp.pid=t_player.pid and t_player_petpvp.sid=@p0 limit @p1,@p2;";
             if (sid <= 0)
                 sql = "select t_player_petpvp.rank,t_player_petpvp.score as value,t_player.sid,t_player.pid,t_player.name,t_player.gender,t_player.icon,t_player.level,t_player.money,t_player.exp,t_player.energy,t_player.gem,t_player.recharge,t_player.fight,t_player.lastActive from t_player_petpvp,t_player where t_player_petpvp.sid=t_player.sid and t_player_petpvp.pid=t_player.pid limit @p1,@p2;";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PokemonPlayerRankData>(sql, sid, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PokemonPlayerRankData>(sql, sid, from, count);
         }
 
         public async Task<int> CreatePokemonPetPvPInfo(Session session, PetPvpInfoData pvpInfoData)
@@ -123,8 +118,7 @@ namespace PokemonBackend
             int sid = (int)(playerKey >> 32);
             int pid = (int)(playerKey & uint.MaxValue);
             string sql = "select * from t_player_records where type=@p0 and sid=@p1 and pid=@p2;";
-            var records = await Game.DatabaseMysql.QueryObjectsAsync<RecordData>(sql, type, sid, pid);
-            return records;
+            return await Game.DatabaseMysql.QueryObjectsAsync<RecordData>(sql, type, sid, pid);
         }
 
         private async Task<List<PokemonPlayerRankData>> LoadPokemonFightRankList(int sid, int from, int count)
@@ -132,24 +126,21 @@ namespace PokemonBackend
             string sql = "select sid,pid,name,gender,icon,level,money,exp,energy,gem,recharge,fight,fight as value,lastActive from t_player where sid=@p0 and pid>0 limit @p1,@p2;";
             if (sid <= 0)
                 sql = "select sid,pid,name,gender,icon,level,money,exp,energy,gem,recharge,fight,fight as value,lastActive from t_player where pid>0 limit @p1,@p2;";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PokemonPlayerRankData>(sql, sid, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PokemonPlayerRankData>(sql, sid, from, count);
         }
         private async Task<List<PokemonPlayerRankData>> LoadPokemonBattleLvRankList(int sid, int from, int count)
         {
             string sql = "select t_player.*,t_player_storage.ext from t_player,t_player_storage where t_player.sid = t_player_storage.sid and t_player.pid = t_player_storage.pid and t_player.sid=@p0 and t_player.pid>0 limit @p1,@p2;";
             if (sid <= 0)
                 sql = "select t_player.*,t_player_storage.ext from t_player,t_player_storage where t_player.sid = t_player_storage.sid and t_player.pid = t_player_storage.pid and t_player.pid>0 limit @p1,@p2;";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PokemonPlayerRankData>(sql, sid, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PokemonPlayerRankData>(sql, sid, from, count);
         }
         private async Task<List<PokemonPlayerRankData>> LoadPokemonPvPRankList(int sid, int from, int count)
         {
             string sql = "select t_player_pvp.rank,t_player_pvp.score as value,t_player.sid,t_player.pid,t_player.name,t_player.gender,t_player.icon,t_player.level,t_player.money,t_player.exp,t_player.energy,t_player.gem,t_player.recharge,t_player.fight,t_player.lastActive from t_player_pvp,t_player where t_player_pvp.sid=t_player.sid and t_player_pvp.pid=t_player.pid and t_player_pvp.sid=@p0 limit @p1,@p2;";
             if (sid <= 0)
                 sql = "select t_player_pvp.rank,t_player_pvp.score as value,t_player.sid,t_player.pid,t_player.name,t_player.gender,t_player.icon,t_player.level,t_player.money,t_player.exp,t_player.energy,t_player.gem,t_player.recharge,t_player.fight,t_player.lastActive from t_player_pvp,t_player where t_player_pvp.sid=t_player.sid and t_player_pvp.pid=t_player.pid limit @p1,@p2;";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PokemonPlayerRankData>(sql, sid, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PokemonPlayerRankData>(sql, sid, from, count);
         }
 
         public async Task<int> CreatePokemonPvPInfo(Session session, PvpInfoData pvpInfoData)
@@ -206,8 +197,7 @@ namespace PokemonBackend
             int sid = key.sid;
             int pid = key.pid;
             string sql = "select * from t_friend_notices where sid=@p0 and pid=@p1;";
-            var notices = await Game.DatabaseMysql.QueryObjectsAsync<FriendNoticeData>(sql, sid, pid);
-            return notices;
+            return await Game.DatabaseMysql.QueryObjectsAsync<FriendNoticeData>(sql, sid, pid);
         }
         public async Task AddFriendNotice(Session session, FriendNoticeData notice)
         {
@@ -248,8 +238,7 @@ namespace PokemonBackend
             int sid = key.sid;
             int pid = key.pid;
             string sql = "select * from t_friend_relations where sid=@p0 and pid=@p1;";
-            var relations = await Game.DatabaseMysql.QueryObjectsAsync<FriendRelationData>(sql, sid, pid);
-            return relations;
+            return await Game.DatabaseMysql.QueryObjectsAsync<FriendRelationData>(sql, sid, pid);
         }
         public async Task DeleteFriendRelation(Session session, long playerKey, long fPlayerKey)
         {
@@ -373,8 +362,7 @@ namespace PokemonBackend
                 sql += " limit @p1,@p2";
             }
             sql += ";";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PokemonGuildData>(sql, sid, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PokemonGuildData>(sql, sid, from, count);
         }
         public async Task CreatePolemonGuildMember(Session session, PokemonGuildMemberData memberData)
         {
@@ -414,8 +402,7 @@ namespace PokemonBackend
                 sql += " limit @p1, @p2";
             }
             sql += ";";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PokemonGuildMemberData>(sql, guildId, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PokemonGuildMemberData>(sql, guildId, from, count);
         }
         public async Task<List<PokemonGuildMemberData>> LoadPokemonNoGuildMemberDatas(Session session, int sid, int from, int count)
         {
@@ -429,8 +416,7 @@ namespace PokemonBackend
                 sql += " limit @p1, @p2";
             }
             sql += ";";
-            var ret = await Game.DatabaseMysql.QueryObjectsAsync<PokemonGuildMemberData>(sql, sid, from, count);
-            return ret;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PokemonGuildMemberData>(sql, sid, from, count);
         }
         public void DissovePokemonGuild(Session session, int guildId)
         {
@@ -491,8 +477,7 @@ namespace PokemonBackend
                 sql += " limit @p1, @p2";
             }
             sql += ";";
-            var rankDatas = await Game.DatabaseMysql.QueryObjectsAsync<PlayerRankData>(sql, sid, from, count);
-            return rankDatas;
+            return await Game.DatabaseMysql.QueryObjectsAsync<PlayerRankData>(sql, sid, from, count);
         }
         public async Task CreatePlayerRankData(Session session, long playerKey, int i1, int value1, int i2, int value2)
         {
@@ -531,8 +516,7 @@ namespace PokemonBackend
         public List<OrderItem> QueryPlayerRechargeOrders(Session session, int sid, int pid)
         {
             string sql = "select * from t_player_recharge where sid=@p0 and pid=@p1 and state=0;";
-            var items = Game.DatabaseMysql.QueryObjects<OrderItem>(sql, sid, pid);
-            return items;
+            return Game.DatabaseMysql.QueryObjects<OrderItem>(sql, sid, pid);
         }
 
         public static async void UpdatePokemonThroneData(int sid, int tid, string throneExt)
@@ -653,7 +637,7 @@ namespace PokemonBackend
         //保存世界奇遇
         public void SaveWorldTreasure(Session session, WordTreasureDB treasure)
         {
-            string sql = string.Format("insert into t_treasure(sid,id,tid,treasureitems) values(@p0,@p1,@p2,@p3)");
+            string sql = "insert into t_treasure(sid,id,tid,treasureitems) values(@p0,@p1,@p2,@p3)";
             Game.DatabaseMysql.ExecuteNonQueryAsync(sql, treasure.sid, treasure.id,treasure.tid,treasure.treasureitems);
         }
 
@@ -763,8 +747,7 @@ namespace PokemonBackend
 
         public async Task<Backend.PlayerData> QueryCrossServerPlayerData(Session session,long key)
         {
-            var data = await QueryCrossServerPlayer(new PlayerKey(key));
-            return data;
+            return await QueryCrossServerPlayer(new PlayerKey(key));
         }
 
         public static void UpdateElfInfo(ref CrossServerElfInfo data, CrossServerElfInfo update)
